@@ -14,6 +14,11 @@ public class HPCapture : Page, ISampleGrabberCB
     #region Constructor
     public HPCapture()
     {
+        // The page's messages, which FindResource looks up, ship as an embedded ResourceDictionary.
+        using (Stream messages = typeof(HPCapture).Assembly.GetManifestResourceStream("HPCaptureResources.xaml"))
+        {
+            Resources.MergedDictionaries.Add((ResourceDictionary)System.Windows.Markup.XamlReader.Load(messages));
+        }
         // The graph is released when the page is unloaded, not only when the page is disposed.
         Unloaded += new RoutedEventHandler(HPCapture_Unloaded);
     }

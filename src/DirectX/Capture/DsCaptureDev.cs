@@ -249,8 +249,8 @@ namespace DirectX.Capture
         public static DsCaptureDevice[] GetAMKSAudioCaptureDevices(string[] excludedNames, bool sortNames)
         {
             // Keeps only devices that are not DVB ASI, do not expose IAMVideoProcAmp, and whose
-            // name contains "Osprey" but not "Video". A device that throws during these checks is
-            // skipped silently.
+            // name contains "Osprey" but neither "Video" nor an excluded name. A device that throws
+            // during these checks is skipped silently.
             var foundDevices = new List<DsCaptureDevice>();
             DsCaptureDevice[] devs = AMKSAudioVideoCaptureDevices;
 
@@ -270,18 +270,17 @@ namespace DirectX.Capture
                             theProcAmp = dcp.BaseFilter as IAMVideoProcAmp;
                         }
 
+                        bool excluded = false;
                         //handle cases where there are no excluded names passed in (make sure result isn't null)
                         if (excludedNames != null && excludedNames.Length != 0)
                         {
-                            // The result of Contains is discarded, so excluded names do not change
-                            // which devices are returned.
                             foreach (string excludedName in excludedNames)
                             {
-                                dcp.Name.Contains(excludedName);
+                                excluded |= dcp.Name.Contains(excludedName);
                             }
                         }
 
-                        if (theProcAmp == null)
+                        if (theProcAmp == null && !excluded)
                         {
                             //audio device
                             if (dcp.Name.Contains("Osprey") && !dcp.Name.Contains("Video"))

@@ -134,14 +134,14 @@ namespace DirectX.Capture
                 nStart = nStart + 1;
                 _pmtSection.m_nTableId = tabBuf;
 
-                tempVal = (ushort)(Marshal.ReadInt16(pSection, nStart));
+                tempVal = (ushort)(System.Net.IPAddress.NetworkToHostOrder(Marshal.ReadInt16(pSection, nStart)));
                 nStart = nStart + 2;
                 _pmtSection.m_nSectionLength = (short)(tempVal & 0xFFF);
                 _pmtSection.m_nReserved1 = (byte)((tempVal & 0x3000) >> 12);
                 _pmtSection.m_nZero = (byte)((tempVal & 0x4000) >> 14);
                 _pmtSection.m_nSectionSyntaxInd = (byte)((tempVal & 0x8000) >> 15);
 
-                tempVal = (ushort)(Marshal.ReadInt16(pSection, nStart));
+                tempVal = (ushort)(System.Net.IPAddress.NetworkToHostOrder(Marshal.ReadInt16(pSection, nStart)));
                 nStart = nStart + 2;
                 _pmtSection.m_nProgramNumber = (short)tempVal;
 
@@ -373,14 +373,14 @@ namespace DirectX.Capture
                 _patSection.m_nTableId = tabBuf;
                 nStart = nStart + 1;
 
-                tempVal = (ushort)(Marshal.ReadInt16(pSection, nStart));
+                tempVal = (ushort)(System.Net.IPAddress.NetworkToHostOrder(Marshal.ReadInt16(pSection, nStart)));
                 _patSection.m_nSectionLength = (short)(tempVal & 0xFFF);
                 _patSection.m_nReserved1 = (byte)((tempVal & 0x3000) >> 12);
                 _patSection.m_nZero = (byte)((tempVal & 0x4000) >> 14);
                 _patSection.m_nSectionSyntaxInd = (byte)((tempVal & 0x8000) >> 15);
                 nStart = nStart + 2;
 
-                tempVal = (ushort)(Marshal.ReadInt16(pSection, nStart));
+                tempVal = (ushort)(System.Net.IPAddress.NetworkToHostOrder(Marshal.ReadInt16(pSection, nStart)));
                 _patSection.m_nTransportStreamId = (short)tempVal;
                 nStart = nStart + 2;
 
@@ -440,7 +440,7 @@ namespace DirectX.Capture
 							if (list.GetSectionData(j, out size, out section) == 0
 							    && section != IntPtr.Zero
 							    && size >= 12
-							    && (((ushort)Marshal.ReadInt16(section, 1)) & 0xFFF) + 3 <= size)
+							    && (((ushort)System.Net.IPAddress.NetworkToHostOrder(Marshal.ReadInt16(section, 1))) & 0xFFF) + 3 <= size)
 							{
 							    _arrPMTStreamInfo[i].ProcessSection(section);
 							}
@@ -827,7 +827,7 @@ namespace DirectX.Capture
         {
             get
             {
-                return DsDevice.GetIBaseFilter(base.Mon);
+                return DsCaptureDev.GetIBaseFilter(base.Mon);
             }
         }
 

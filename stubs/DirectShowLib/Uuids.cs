@@ -1,5 +1,6 @@
 // Stand-in for DirectShow's interop (DirectShowLib): the DirectShow ids that the library uses,
-// with the values of the Windows SDK's uuids.h and ksuuids.h.
+// with the values of the Windows SDK's uuids.h and ksuuids.h; the class ids are those of the COM
+// classes in CoClasses.cs.
 using System;
 
 namespace DirectShowLib
@@ -53,8 +54,8 @@ namespace DirectShowLib
 
     public static class Clsid
     {
-        public static readonly Guid SystemDeviceEnum = new Guid("62be5d10-60eb-11d0-bd3b-00a0c911ce86");
-        public static readonly Guid FilterGraph = new Guid("e436ebb3-524f-11ce-9f53-0020af0ba770");
-        public static readonly Guid CaptureGraphBuilder2 = new Guid("bf87b6e1-8c27-11d0-b3f0-00aa003761c5");
+        public static readonly Guid SystemDeviceEnum = typeof(CreateDevEnum).GUID;
+        public static readonly Guid FilterGraph = typeof(DirectShowLib.FilterGraph).GUID;
+        public static readonly Guid CaptureGraphBuilder2 = typeof(DirectShowLib.CaptureGraphBuilder2).GUID;
     }
 }

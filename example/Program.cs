@@ -18,7 +18,7 @@ namespace Example
             CaptureSettingsManager.UpdateSetting(view, settings, CaptureSettingsEnum.FrameRate, 30.0);
 
             CaptureSettings loaded = new CaptureSettings();
-            if (!CaptureSettingsManager.LoadSettings(view, loaded))
+            if (!CaptureSettingsManager.LoadSettings(view, ref loaded))
             {
                 Console.WriteLine("The settings of view {0} could not be loaded.", view);
                 return 1;

@@ -462,6 +462,18 @@ public class HPCapture : Page, ISampleGrabberCB
                     Marshal.ReleaseComObject(this.AudioDeviceFilter);
                     this.AudioDeviceFilter = null;
                 }
+                if (this.mux != null)
+                {
+                    Marshal.ReleaseComObject(this.mux);
+                    this.mux = null;
+                }
+                if (this.sampleGrabber != null)
+                {
+                    // baseGrabFit is the same object seen through IBaseFilter.
+                    Marshal.ReleaseComObject(this.sampleGrabber);
+                    this.sampleGrabber = null;
+                    this.baseGrabFit = null;
+                }
                 if (CreateVideo == true)
                 {
                     isVideoRecordingOn = false;
@@ -599,6 +611,7 @@ public class HPCapture : Page, ISampleGrabberCB
 
     int ISampleGrabberCB.BufferCB(double SampleTime, IntPtr pBuffer, int BufferLen)
     {
+        GCHandle handle = new GCHandle();
         try
         {
             Trace.WriteLine("Inside BufferCB 1");
@@ -611,10 +624,8 @@ public class HPCapture : Page, ISampleGrabberCB
             // ImageSize + 64000, which is the size CaptureToImg allocated.
             Marshal.Copy(pBuffer, savedArray, 0, BufferLen);
             // Pin the bytes down, and get a pointer to them
-            GCHandle handle = GCHandle.Alloc(savedArray, GCHandleType.Pinned);
-            // The pinned address of savedArray is stored in an int, so the pointer arithmetic
-            // below is done in 32 bits.
-            int upsidedown = (int)handle.AddrOfPinnedObject();
+            handle = GCHandle.Alloc(savedArray, GCHandleType.Pinned);
+            IntPtr upsidedown = handle.AddrOfPinnedObject();
             unchecked
             {
                 // The grabber delivers a bottom-up DIB. The pointer is moved to the start of the
@@ -626,11 +637,12 @@ public class HPCapture : Page, ISampleGrabberCB
 
             // The Bitmap wraps the pinned buffer without copying it, so Save has to finish before
             // the handle is freed.
-            System.Drawing.Bitmap b =
+            using (System.Drawing.Bitmap b =
                 new System.Drawing.Bitmap(w, h, -stride, System.Drawing.Imaging.PixelFormat.Format24bppRgb,
-                    (IntPtr)upsidedown);
-            b.Save(this.BmpFileName);
-            handle.Free();
+                    upsidedown))
+            {
+                b.Save(this.BmpFileName);
+            }
         }
         catch (Exception exp)
         {
@@ -639,6 +651,8 @@ public class HPCapture : Page, ISampleGrabberCB
         }
         finally
         {
+            if (handle.IsAllocated)
+                handle.Free();
             Trace.WriteLine("Set : BufferCB");
             // Signals in every case, including failure, so the waiting CaptureToImg wakes without
             // using up its full one-second timeout.
@@ -1174,8 +1188,8 @@ public class HPCapture : Page, ISampleGrabberCB
         catch (Exception es)
         {
             LifeCenterDataLayer.Common.ExceptionLogger.AppendToLog(es.Message);
-            this.IsCapturing = false;
             this.CloseInterfaces();
+            this.IsCapturing = false;
             throw es;
         }
         finally

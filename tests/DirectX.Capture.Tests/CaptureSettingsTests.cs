@@ -44,7 +44,7 @@ namespace DirectX.Capture.Tests
         }
 
         [Fact]
-        public void SavedSettingsLoadBackWithEveryValue()
+        public void SavedSettingsLoadBackWithEveryValueIntoANewObject()
         {
             CaptureSettings saved = new CaptureSettings(new DefaultCaptureSettings());
             saved.Mute = true;
@@ -58,9 +58,9 @@ namespace DirectX.Capture.Tests
             saved.Pages = new ArrayList { "Video", "Audio" };
 
             CaptureSettingsManager.SaveSettings("TestsSaveLoad", saved);
-            CaptureSettings loaded = new CaptureSettings();
+            CaptureSettings loaded = null;
 
-            Assert.True(CaptureSettingsManager.LoadSettings("TestsSaveLoad", loaded));
+            Assert.True(CaptureSettingsManager.LoadSettings("TestsSaveLoad", ref loaded));
             foreach (PropertyInfo property in typeof(ICaptureSettings).GetProperties())
             {
                 Assert.Equal(property.GetValue(saved, null), property.GetValue(loaded, null));
@@ -76,7 +76,7 @@ namespace DirectX.Capture.Tests
             CaptureSettingsManager.UpdateSetting("TestsUpdate", settings, CaptureSettingsEnum.FrameRate, 30.0);
             CaptureSettings loaded = new CaptureSettings();
 
-            Assert.True(CaptureSettingsManager.LoadSettings("TestsUpdate", loaded));
+            Assert.True(CaptureSettingsManager.LoadSettings("TestsUpdate", ref loaded));
             Assert.Equal(30.0, loaded.FrameRate);
             Assert.Equal(new Size(320, 240), loaded.FrameSize);
         }
@@ -86,7 +86,7 @@ namespace DirectX.Capture.Tests
         {
             CaptureSettings settings = new CaptureSettings(new DefaultCaptureSettings());
 
-            Assert.False(CaptureSettingsManager.LoadSettings("TestsNoFile", settings));
+            Assert.False(CaptureSettingsManager.LoadSettings("TestsNoFile", ref settings));
             Assert.Equal(15.0, settings.FrameRate);
             Assert.Equal(".wmv", settings.FileType);
         }

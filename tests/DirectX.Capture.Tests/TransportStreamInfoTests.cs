@@ -63,12 +63,16 @@ namespace DirectX.Capture.Tests
     public class TransportStreamInfoTests
     {
         /// <summary>
-        /// A PAT section with one programme (number 1) whose PMT is on pmtPid; CRC left zero.
+        /// A PAT section with a programme (numbered from 1) for each PMT PID; CRC left zero.
         /// </summary>
-        private static byte[] Pat(int transportStreamId, int pmtPid)
+        private static byte[] Pat(int transportStreamId, params int[] pmtPids)
         {
-            return new byte[] { 0x00, 0xB0, 0x0D, (byte)(transportStreamId >> 8), (byte)transportStreamId, 0xC1, 0x00, 0x00,
-                0x00, 0x01, (byte)(0xE0 | pmtPid >> 8), (byte)pmtPid, 0, 0, 0, 0 };
+            List<byte> pat = new List<byte> { 0x00, 0xB0, (byte)(9 + 4 * pmtPids.Length),
+                (byte)(transportStreamId >> 8), (byte)transportStreamId, 0xC1, 0x00, 0x00 };
+            for (int i = 0; i < pmtPids.Length; i++)
+                pat.AddRange(new byte[] { 0x00, (byte)(i + 1), (byte)(0xE0 | pmtPids[i] >> 8), (byte)pmtPids[i] });
+            pat.AddRange(new byte[4]);
+            return pat.ToArray();
         }
 
         /// <summary>
@@ -138,6 +142,27 @@ namespace DirectX.Capture.Tests
 
                 Assert.True(copy.Compare(ref info));
                 Assert.False(other.Compare(ref info));
+            }
+        }
+
+        [Fact]
+        public void InfosWithDifferentProgrammeOrStreamCountsCompareUnequal()
+        {
+            byte[] videoOnly = Pmt(0x100);
+            videoOnly[2] = 0x12;
+            using (Sections sections = new Sections().Add(0x1000, Pmt(0x100)).Add(0x1001, Pmt(0x100)))
+            using (Sections videoOnlySections = new Sections().Add(0x1000, videoOnly))
+            {
+                EvmefenMpeg2TransportStreamInfo one = Read(sections, Pat(0x1234, 0x1000));
+                EvmefenMpeg2TransportStreamInfo two = Read(sections, Pat(0x1234, 0x1000, 0x1001));
+                EvmefenMpeg2TransportStreamInfo fewerStreams = Read(videoOnlySections, Pat(0x1234, 0x1000));
+
+                Assert.Equal(2, two.GetPATStreamInfo(0).GetPMTCount());
+                Assert.Equal(1, fewerStreams.GetPATStreamInfo(0).GetMPTStreamInfo(0).GetElementaryStreamCount());
+                Assert.False(one.Compare(ref two));
+                Assert.False(two.Compare(ref one));
+                Assert.False(one.Compare(ref fewerStreams));
+                Assert.False(fewerStreams.Compare(ref one));
             }
         }
 

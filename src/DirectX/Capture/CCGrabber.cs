@@ -57,6 +57,9 @@ namespace DirectX.Capture
             graph.AddFilter(_grabberNullRenderer, "Grabber Null Renderer");
             var grabberNullRendererInput = DsFindPin.ByDirection(_grabberNullRenderer, PinDirection.Input, 0);
             graph.Connect(grabberOutput, grabberNullRendererInput);
+            Marshal.ReleaseComObject(grabberInput);
+            Marshal.ReleaseComObject(grabberOutput);
+            Marshal.ReleaseComObject(grabberNullRendererInput);
 
             _pos[0] = new int[2];
             _pos[1] = new int[2];
@@ -258,13 +261,13 @@ namespace DirectX.Capture
                         // return counts as an error.
                         if (!_bytePairDecoder.Decode(VideoField.Field1, ccdata))
                         {
-                            ++_errorCount;
+                            System.Threading.Interlocked.Increment(ref _errorCount);
                         }
                     }
                     catch (Exception e)
                     {
                         for (Exception ie = e; ie.InnerException != null; ie = ie.InnerException) { }
-                        ++_errorCount;
+                        System.Threading.Interlocked.Increment(ref _errorCount);
                     }
                 }
             });
@@ -304,7 +307,7 @@ namespace DirectX.Capture
             catch (Exception e)
             {
                 for (Exception ie = e; ie.InnerException != null; ie = ie.InnerException) { }
-                ++_errorCount;
+                System.Threading.Interlocked.Increment(ref _errorCount);
             }
 
             // Releases the runtime callable wrapper for the sample on every path, including after

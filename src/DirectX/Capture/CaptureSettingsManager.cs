@@ -32,16 +32,15 @@ namespace DirectX.Capture
 
         /// <summary>
         /// Returns false if anything fails while reading or copying; the exception is swallowed.
+        /// A null set is replaced by a new object holding the values read from the file.
         /// </summary>
-        public static bool LoadSettings(string viewID, CaptureSettings set)
+        public static bool LoadSettings(string viewID, ref CaptureSettings set)
         {
             try
             {
                 string path = GetFilePath(viewID);
                 if (set == null)
                 {
-                    // Assigning here changes only the local parameter, so the caller's variable
-                    // stays null.
                     set = new CaptureSettings(SerializationUtility.SerializationUtility.XmlFile2Obj<CaptureSettings>(path));
                 }
                 else

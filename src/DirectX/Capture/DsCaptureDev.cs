@@ -298,6 +298,9 @@ namespace DirectX.Capture
                     catch (Exception)
                     {
                     }
+
+                    if (!foundDevices.Contains(dcp))
+                        dcp.Dispose();
                 }
 
                 devs = null;
@@ -306,15 +309,12 @@ namespace DirectX.Capture
             devs = new DsCaptureDevice[foundDevices.Count];
             if (sortNames)
             {
-                // SortedList.Add throws on a duplicate name. Outside the try block, two matching
-                // devices with the same name make this method throw.
-                var sortedDevices = new SortedList<string, DsCaptureDevice>();
-                foreach (var device in foundDevices)
-                {
-                    sortedDevices.Add(device.Name, device);
-                }
+                // Ordered by name with the default string comparer; two matching devices with the
+                // same name both stay.
+                var sortedDevices = new List<DsCaptureDevice>(foundDevices);
+                sortedDevices.Sort((a, b) => Comparer<string>.Default.Compare(a.Name, b.Name));
 
-                sortedDevices.Values.CopyTo(devs, 0);
+                sortedDevices.CopyTo(devs, 0);
                 sortedDevices.Clear();
             }
             else
@@ -354,7 +354,7 @@ namespace DirectX.Capture
 
         /// <summary>
         /// Exact, case-sensitive name match. The first device with that name wins, and the other
-        /// devices built during enumeration are not disposed.
+        /// devices built during enumeration are disposed.
         /// </summary>
         public static DsCaptureDevice FindDeviceInDevicesOfCat(
 			Guid cat, string filterName)
@@ -370,14 +370,17 @@ namespace DirectX.Capture
 			devs = new DsCaptureDevice[alDev.Count];
 			alDev.CopyTo(devs);
 
+			DsCaptureDevice found = null;
 			foreach(DsCaptureDevice dev in devs) 
 			{
 				// A device whose Name is null simply never matches here.
-				if (dev.Name == filterName)
-					return dev;
+				if (found == null && dev.Name == filterName)
+					found = dev;
+				else
+					dev.Dispose();
 			}
 
-			return null;
+			return found;
 		}
 
 		public static IBaseFilter FindBaseFilterInDevicesOfCat(

@@ -148,7 +148,7 @@ namespace DirectX.Capture
                 tabBuf = (byte)(Marshal.ReadByte(pSection, nStart));
                 nStart = nStart + 1;
                 _pmtSection.m_nCurrentNextInd = (byte)((tabBuf & 0x1));
-                _pmtSection.m_nVersionNumber = (byte)((tabBuf & 0x3E));
+                _pmtSection.m_nVersionNumber = (byte)((tabBuf & 0x3E) >> 1);
                 _pmtSection.m_nReserved2 = (byte)((tabBuf & 0xC0));
 
                 tabBuf = (byte)(Marshal.ReadByte(pSection, nStart));
@@ -262,7 +262,8 @@ namespace DirectX.Capture
         {
             bool bRetValue = true;
 
-            bRetValue = ((_nProgramId == pmtStreamInfo._nProgramId)) ? true : false;
+            bRetValue = ((_nProgramId == pmtStreamInfo._nProgramId)
+                && (GetElementaryStreamCount() == pmtStreamInfo.GetElementaryStreamCount())) ? true : false;
 
             if (!bRetValue)
             {
@@ -386,7 +387,7 @@ namespace DirectX.Capture
 
                 tabBuf = (byte)(Marshal.ReadByte(pSection, nStart));
                 _patSection.m_nCurrentNextInd = (byte)((tabBuf & 0x1));
-                _patSection.m_nVersionNumber = (byte)((tabBuf & 0x3E));
+                _patSection.m_nVersionNumber = (byte)((tabBuf & 0x3E) >> 1);
                 _patSection.m_nReserved2 = (byte)((tabBuf & 0xC0));
                 nStart = nStart + 1;
 
@@ -450,6 +451,10 @@ namespace DirectX.Capture
             }
             catch (Exception)
             {
+                // Counts only the programmes made before the error, so no loop meets an empty slot.
+                int nFilled = (_arrPMTStreamInfo == null) ? -1 : Array.IndexOf(_arrPMTStreamInfo, null);
+                if (nFilled >= 0)
+                    _nPMTCount = nFilled;
             }
         }
 
@@ -488,7 +493,8 @@ namespace DirectX.Capture
 
         public bool Compare(ref EvmefenPATStreamInfo patStreamInfo)
         {
-            bool bRetValue = (GetPATSectionTransportStreamId() == patStreamInfo.GetPATSectionTransportStreamId());
+            bool bRetValue = (GetPATSectionTransportStreamId() == patStreamInfo.GetPATSectionTransportStreamId())
+                && (_nPMTCount == patStreamInfo._nPMTCount);
 
             if (bRetValue)
             {

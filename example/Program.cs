@@ -5,7 +5,7 @@ namespace Example
 {
     /// <summary>
     /// Saves the default capture settings for a view, updates its frame rate, loads the view back
-    /// and prints it, then prints the video input devices that DirectShow lists.
+    /// and prints it.
     /// </summary>
     internal static class Program
     {
@@ -26,9 +26,6 @@ namespace Example
             Console.WriteLine("View {0}: file type {1}, {2} fps, {3} x {4}, {5} Hz, {6}-bit samples, mute {7}",
                 view, loaded.FileType, loaded.FrameRate, loaded.FrameSize.Width, loaded.FrameSize.Height,
                 loaded.AudioSamplingRate, loaded.AudioSampleSize, loaded.Mute);
-
-            string[] names = DsCaptureDev.VideoInputDeviceNames;
-            Console.WriteLine("Video input devices: {0}", names.Length == 0 ? "none" : string.Join(", ", names));
             return 0;
         }
     }

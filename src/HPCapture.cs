@@ -150,7 +150,7 @@ public class HPCapture : Page, ISampleGrabberCB
             long n = (long)getStreamConfigSetting(videoStreamConfig, "AvgTimePerFrame");
             // A device reporting an AvgTimePerFrame of zero would make this division return
             // infinity.
-            return 10000000.0 / (double)n;
+            return 10000000.0 / n;
         }
         set
         {

@@ -295,8 +295,8 @@ namespace DirectX.Capture
                     IntPtr pBuffer;
                     pSample.GetPointer(out pBuffer);
                     byte[] data = new byte[] {
-                        (byte)Marshal.ReadByte(pBuffer, 0),
-                        (byte)Marshal.ReadByte(pBuffer, 1)
+                        Marshal.ReadByte(pBuffer, 0),
+                        Marshal.ReadByte(pBuffer, 1)
                         };
 
                     // Copies the bytes out so the queue never holds the sample buffer after the

@@ -130,7 +130,7 @@ namespace DirectX.Capture
                 byte tabBuf;
                 ushort tempVal;
 
-                tabBuf = (byte)(Marshal.ReadByte(pSection, nStart));
+                tabBuf = Marshal.ReadByte(pSection, nStart);
                 nStart = nStart + 1;
                 _pmtSection.m_nTableId = tabBuf;
 
@@ -145,33 +145,33 @@ namespace DirectX.Capture
                 nStart = nStart + 2;
                 _pmtSection.m_nProgramNumber = (short)tempVal;
 
-                tabBuf = (byte)(Marshal.ReadByte(pSection, nStart));
+                tabBuf = Marshal.ReadByte(pSection, nStart);
                 nStart = nStart + 1;
                 _pmtSection.m_nCurrentNextInd = (byte)((tabBuf & 0x1));
                 _pmtSection.m_nVersionNumber = (byte)((tabBuf & 0x3E) >> 1);
                 _pmtSection.m_nReserved2 = (byte)((tabBuf & 0xC0));
 
-                tabBuf = (byte)(Marshal.ReadByte(pSection, nStart));
+                tabBuf = Marshal.ReadByte(pSection, nStart);
                 nStart = nStart + 1;
                 _pmtSection.m_nSectionNumber = tabBuf;
 
-                tabBuf = (byte)(Marshal.ReadByte(pSection, nStart));
+                tabBuf = Marshal.ReadByte(pSection, nStart);
                 nStart = nStart + 1;
                 _pmtSection.m_nLastSectionNumber = tabBuf;
 
-                tabBuf = (byte)(Marshal.ReadByte(pSection, nStart));
+                tabBuf = Marshal.ReadByte(pSection, nStart);
                 nStart = nStart + 1;
                 tempVal = (ushort)(tabBuf << 8);
-                tabBuf = (byte)(Marshal.ReadByte(pSection, nStart));
+                tabBuf = Marshal.ReadByte(pSection, nStart);
                 nStart = nStart + 1;
                 tempVal = (ushort)(tempVal | tabBuf);
                 _pmtSection.m_PCRDescriptor.m_nPCR_PID = (short)(tempVal & 0x1FFF);
                 _pmtSection.m_PCRDescriptor.m_nReserved3 = (short)(tempVal & 0xE000);
 
-                tabBuf = (byte)(Marshal.ReadByte(pSection, nStart));
+                tabBuf = Marshal.ReadByte(pSection, nStart);
                 nStart = nStart + 1;
                 tempVal = (ushort)(tabBuf << 8);
-                tabBuf = (byte)(Marshal.ReadByte(pSection, nStart));
+                tabBuf = Marshal.ReadByte(pSection, nStart);
                 nStart = nStart + 1;
                 tempVal = (ushort)(tempVal | tabBuf);
                 _pmtSection.m_PCRDescriptor.m_nProgramInfoLength = (short)(tempVal & 0xFFF);
@@ -180,7 +180,7 @@ namespace DirectX.Capture
                 nStart = nStart + _pmtSection.m_PCRDescriptor.m_nProgramInfoLength;
 
                 int CRCLen = 4;
-                int nProgramLength = (int)_pmtSection.m_nSectionLength + 3;
+                int nProgramLength = _pmtSection.m_nSectionLength + 3;
                 nProgramLength = nProgramLength - CRCLen;
                 int nSectionEnd = nProgramLength;
                 nProgramLength = nProgramLength - nStart;
@@ -198,12 +198,12 @@ namespace DirectX.Capture
 
                     j += 3;
 
-                    tabBuf = (byte)(Marshal.ReadByte(pSection, j));
+                    tabBuf = Marshal.ReadByte(pSection, j);
                     j++;
                     tempVal = (ushort)(tabBuf << StreamTypeLength);
                     tempVal = (ushort)(tempVal & readTwelveBits);
 
-                    tabBuf = (byte)(Marshal.ReadByte(pSection, j));
+                    tabBuf = Marshal.ReadByte(pSection, j);
                     j++;
                     tempVal = (ushort)(tempVal | tabBuf);
 
@@ -225,23 +225,23 @@ namespace DirectX.Capture
                 {
                     _pmtSection.m_ESDescriptor[ii] = new ES_Descriptor();
 
-                    tabBuf = (byte)(Marshal.ReadByte(pSection, nStart));
+                    tabBuf = Marshal.ReadByte(pSection, nStart);
                     nStart = nStart + 1;
                     _pmtSection.m_ESDescriptor[ii].m_nStreamType = tabBuf;
 
-                    tabBuf = (byte)(Marshal.ReadByte(pSection, nStart));
+                    tabBuf = Marshal.ReadByte(pSection, nStart);
                     nStart = nStart + 1;
                     tempVal = (ushort)(tabBuf << StreamTypeLength);
-                    tabBuf = (byte)(Marshal.ReadByte(pSection, nStart));
+                    tabBuf = Marshal.ReadByte(pSection, nStart);
                     nStart = nStart + 1;
                     tempVal = (ushort)(tempVal | tabBuf);
                     _pmtSection.m_ESDescriptor[ii].m_nElementaryPID = (short)(tempVal & 0x1FFF);
                     _pmtSection.m_ESDescriptor[ii].m_nReserved = (short)(tempVal & 0xE000);
 
-                    tabBuf = (byte)(Marshal.ReadByte(pSection, nStart));
+                    tabBuf = Marshal.ReadByte(pSection, nStart);
                     nStart = nStart + 1;
                     tempVal = (ushort)(tabBuf << StreamTypeLength);
-                    tabBuf = (byte)(Marshal.ReadByte(pSection, nStart));
+                    tabBuf = Marshal.ReadByte(pSection, nStart);
                     nStart = nStart + 1;
                     tempVal = (ushort)(tempVal | tabBuf);
                     _pmtSection.m_ESDescriptor[ii].m_nESInfoLength = (short)(tempVal & 0xFFF);
@@ -370,7 +370,7 @@ namespace DirectX.Capture
             {
                 byte tabBuf;
                 ushort tempVal;
-                tabBuf = (byte)(Marshal.ReadByte(pSection, nStart));
+                tabBuf = Marshal.ReadByte(pSection, nStart);
                 _patSection.m_nTableId = tabBuf;
                 nStart = nStart + 1;
 
@@ -385,17 +385,17 @@ namespace DirectX.Capture
                 _patSection.m_nTransportStreamId = (short)tempVal;
                 nStart = nStart + 2;
 
-                tabBuf = (byte)(Marshal.ReadByte(pSection, nStart));
+                tabBuf = Marshal.ReadByte(pSection, nStart);
                 _patSection.m_nCurrentNextInd = (byte)((tabBuf & 0x1));
                 _patSection.m_nVersionNumber = (byte)((tabBuf & 0x3E) >> 1);
                 _patSection.m_nReserved2 = (byte)((tabBuf & 0xC0));
                 nStart = nStart + 1;
 
-                tabBuf = (byte)(Marshal.ReadByte(pSection, nStart));
+                tabBuf = Marshal.ReadByte(pSection, nStart);
                 _patSection.m_nSectionNumber = tabBuf;
                 nStart = nStart + 1;
 
-                tabBuf = (byte)(Marshal.ReadByte(pSection, nStart));
+                tabBuf = Marshal.ReadByte(pSection, nStart);
                 _patSection.m_nLastSectionNumber = tabBuf;
                 nStart = nStart + 1;
 
@@ -406,18 +406,18 @@ namespace DirectX.Capture
                 {
                     _arrPMTStreamInfo[i] = new EvmefenPMTStreamInfo();
 
-                    tabBuf = (byte)(Marshal.ReadByte(pSection, nStart));
+                    tabBuf = Marshal.ReadByte(pSection, nStart);
                     tempVal = (ushort)(tabBuf << 8);
                     nStart = nStart + 1;
-                    tabBuf = (byte)(Marshal.ReadByte(pSection, nStart));
+                    tabBuf = Marshal.ReadByte(pSection, nStart);
                     tempVal = (ushort)(tempVal | tabBuf);
                     _arrPMTStreamInfo[i].SetProgramNumber((short)tempVal);
                     nStart = nStart + 1;
 
-                    tabBuf = (byte)(Marshal.ReadByte(pSection, nStart));
+                    tabBuf = Marshal.ReadByte(pSection, nStart);
                     tempVal = (ushort)(tabBuf << 8);
                     nStart = nStart + 1;
-                    tabBuf = (byte)(Marshal.ReadByte(pSection, nStart));
+                    tabBuf = Marshal.ReadByte(pSection, nStart);
                     tempVal = (ushort)(tempVal | tabBuf);
                     tempVal = (ushort)(tempVal & 0x1FFF);
                     nStart = nStart + 1;

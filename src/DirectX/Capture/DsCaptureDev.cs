@@ -418,7 +418,7 @@ namespace DirectX.Capture
 				comObj = Activator.CreateInstance(srvType);
 				ICreateDevEnum enumDev = (ICreateDevEnum)comObj;
 
-				int hr = enumDev.CreateClassEnumerator(cat, out enumMon, 0);
+				int hr = enumDev.CreateClassEnumerator(cat, out enumMon, CDef.None);
 				// A nonzero HRESULT, including S_FALSE when the category is empty, is turned into
 				// an exception so the catch path returns false.
 				if (hr != 0)

@@ -56,16 +56,16 @@ namespace DirectX.Capture
         }
         public string GetElementaryStreamTypeName(int nIndex)
         {
-            if (_pmtSection.m_ESDescriptor[nIndex].m_nStreamType == 0x1B)
+            if (_pmtSection.m_ESDescriptor[nIndex].m_nStreamType == (byte)ElementaryStreamTypes.eH264Video)
             {
                 return "H.264 Video";
             }
-            else if (_pmtSection.m_ESDescriptor[nIndex].m_nStreamType == 0x81)
+            else if (_pmtSection.m_ESDescriptor[nIndex].m_nStreamType == (byte)ElementaryStreamTypes.eATSCAC3Audio)
             {
                 return "ATSC AC-3 Audio";
             }
-            else if ((_pmtSection.m_ESDescriptor[nIndex].m_nStreamType >= 0x01)
-                && (_pmtSection.m_ESDescriptor[nIndex].m_nStreamType <= 0x16))
+            else if ((_pmtSection.m_ESDescriptor[nIndex].m_nStreamType >= (byte)ElementaryStreamTypes.eMpeg1Video)
+                && (_pmtSection.m_ESDescriptor[nIndex].m_nStreamType <= (byte)ElementaryStreamTypes.eMetaDataInMetaDataSection))
             {
                 return (arrESStringNames[_pmtSection.m_ESDescriptor[nIndex].m_nStreamType]);
             }
@@ -84,9 +84,9 @@ namespace DirectX.Capture
         }
         public bool IsElementaryStreamTypeVideo(int nIndex)
         {
-            if (((_pmtSection.m_ESDescriptor[nIndex].m_nStreamType == 0x01)
-                || (_pmtSection.m_ESDescriptor[nIndex].m_nStreamType == 0x02)
-                || (_pmtSection.m_ESDescriptor[nIndex].m_nStreamType == 0x1B)))
+            if (((_pmtSection.m_ESDescriptor[nIndex].m_nStreamType == (byte)ElementaryStreamTypes.eMpeg1Video)
+                || (_pmtSection.m_ESDescriptor[nIndex].m_nStreamType == (byte)ElementaryStreamTypes.eMpeg2Video)
+                || (_pmtSection.m_ESDescriptor[nIndex].m_nStreamType == (byte)ElementaryStreamTypes.eH264Video)))
             {
                 return true;
             }
@@ -94,10 +94,10 @@ namespace DirectX.Capture
         }
         public bool IsElementaryStreamTypeAudio(int nIndex)
         {
-            if (((_pmtSection.m_ESDescriptor[nIndex].m_nStreamType == 0x03)
-                || (_pmtSection.m_ESDescriptor[nIndex].m_nStreamType == 0x04)
-                || (_pmtSection.m_ESDescriptor[nIndex].m_nStreamType == 0x0F)
-                || (_pmtSection.m_ESDescriptor[nIndex].m_nStreamType == 0x81)))
+            if (((_pmtSection.m_ESDescriptor[nIndex].m_nStreamType == (byte)ElementaryStreamTypes.eMpeg1Audio)
+                || (_pmtSection.m_ESDescriptor[nIndex].m_nStreamType == (byte)ElementaryStreamTypes.eMpeg2Audio)
+                || (_pmtSection.m_ESDescriptor[nIndex].m_nStreamType == (byte)ElementaryStreamTypes.e13818_7AudioADTSSyntax)
+                || (_pmtSection.m_ESDescriptor[nIndex].m_nStreamType == (byte)ElementaryStreamTypes.eATSCAC3Audio)))
             {
                 return true;
             }

@@ -562,8 +562,7 @@ public class HPCapture : Page, ISampleGrabberCB
                 else
                 {
                     // Get a list of all devices of the audio devices
-                    DsDevice[] CaptureAudioDevices = null;
-                    CaptureAudioDevices = DsDevice.GetDevicesOfCat(FilterCategory.AudioInputDevice);
+                    DsDevice[] CaptureAudioDevices = DsDevice.GetDevicesOfCat(FilterCategory.AudioInputDevice);
                     if (CaptureAudioDevices != null)
                     {
                         //We select the first one
@@ -1142,10 +1141,8 @@ public class HPCapture : Page, ISampleGrabberCB
 
 
             // Get a list of all devices of the video devices
-            DsDevice[] CaptureVideoDevices = null;
-            DsDevice[] CaptureAudioDevices = null;
-            CaptureVideoDevices = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
-            CaptureAudioDevices = DsDevice.GetDevicesOfCat(FilterCategory.AudioInputDevice);
+            DsDevice[] CaptureVideoDevices = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
+            DsDevice[] CaptureAudioDevices = DsDevice.GetDevicesOfCat(FilterCategory.AudioInputDevice);
 
             if (CaptureVideoDevices == null)
             {
@@ -1167,9 +1164,8 @@ public class HPCapture : Page, ISampleGrabberCB
                         this.DefaultCamindex = this.getDefaultCamIndex(this.DefaultCam.Name, CaptureVideoDevices);
                     }
 
-                    UCOMIMoniker Videomon = null;
+                    UCOMIMoniker Videomon = (UCOMIMoniker)(object)(CaptureVideoDevices[DefaultCamindex].Mon);
                     UCOMIMoniker Audiomon = null;
-                    Videomon = (UCOMIMoniker)(object)(CaptureVideoDevices[DefaultCamindex].Mon);
                     if (CaptureAudioDevices != null)
                     {
                         if (CaptureAudioDevices.Length > 0)

@@ -410,8 +410,7 @@ namespace DirectX.Capture
 
 			try 
 			{
-				Type srvType = null;
-                srvType = Type.GetTypeFromCLSID(Clsid.SystemDeviceEnum);
+				Type srvType = Type.GetTypeFromCLSID(Clsid.SystemDeviceEnum);
 				if (srvType == null) 
 					throw new NotImplementedException("System Device Enumerator");
 
@@ -447,7 +446,7 @@ namespace DirectX.Capture
 					iDev++;
 				}
 
-				return (iDev > 0 ? true : false);
+				return iDev > 0;
 			}
 			catch(Exception)
 			{

@@ -260,10 +260,8 @@ namespace DirectX.Capture
 
         public bool Compare(ref EvmefenPMTStreamInfo pmtStreamInfo)
         {
-            bool bRetValue = true;
-
-            bRetValue = ((_nProgramId == pmtStreamInfo._nProgramId)
-                && (GetElementaryStreamCount() == pmtStreamInfo.GetElementaryStreamCount())) ? true : false;
+            bool bRetValue = (_nProgramId == pmtStreamInfo._nProgramId)
+                && (GetElementaryStreamCount() == pmtStreamInfo.GetElementaryStreamCount());
 
             if (!bRetValue)
             {

@@ -44,7 +44,7 @@ public class HPCapture : Page, ISampleGrabberCB
     private int audioAverageBytesPerSec;
     private short audioBlockAlign;
     private IBaseFilter AudioDeviceFilter;
-    private IBaseFilter baseGrabFit;
+    private IBaseFilter baseGrabFilter;
     public string BmpFileName;
     private int bufferedSize;
     private ICaptureGraphBuilder2 capGraphbuilder;
@@ -469,10 +469,10 @@ public class HPCapture : Page, ISampleGrabberCB
                 }
                 if (this.sampleGrabber != null)
                 {
-                    // baseGrabFit is the same object seen through IBaseFilter.
+                    // baseGrabFilter is the same object seen through IBaseFilter.
                     Marshal.ReleaseComObject(this.sampleGrabber);
                     this.sampleGrabber = null;
-                    this.baseGrabFit = null;
+                    this.baseGrabFilter = null;
                 }
                 if (CreateVideo == true)
                 {
@@ -714,7 +714,7 @@ public class HPCapture : Page, ISampleGrabberCB
             this.graphBuilderHp = (IGraphBuilder)new FilterGraph();
             this.capGraphbuilder = (ICaptureGraphBuilder2)new CaptureGraphBuilder2();
             this.sampleGrabber = (ISampleGrabber)new SampleGrabber();
-            this.baseGrabFit = (IBaseFilter)this.sampleGrabber;
+            this.baseGrabFilter = (IBaseFilter)this.sampleGrabber;
 
             //Put the filter graph in the capGraphbuilder
             int hr = this.capGraphbuilder.SetFiltergraph(this.graphBuilderHp);
@@ -959,7 +959,7 @@ public class HPCapture : Page, ISampleGrabberCB
                 Marshal.ThrowExceptionForHR(hr);
             }
 
-            hr = this.graphBuilderHp.AddFilter(this.baseGrabFit, "DirectShow Grabber");
+            hr = this.graphBuilderHp.AddFilter(this.baseGrabFilter, "DirectShow Grabber");
             if (hr < 0)
             {
                 result = false;
@@ -970,7 +970,7 @@ public class HPCapture : Page, ISampleGrabberCB
             Guid med = MediaType.Video;
             // The preview pin is routed through the grabber to the default renderer. The video
             // window that SetupVideoWindow configures belongs to this renderer.
-            hr = capGraphbuilder.RenderStream(cat, med, this.VideoDeviceFilter, this.baseGrabFit, null);
+            hr = capGraphbuilder.RenderStream(cat, med, this.VideoDeviceFilter, this.baseGrabFilter, null);
             // This HRESULT from rendering the preview is reported as the video device being in
             // use.
             if (hr == unchecked((int)0x80070057))

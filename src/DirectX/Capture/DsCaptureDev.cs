@@ -29,14 +29,14 @@ namespace DirectX.Capture
         /// </summary>
         public static bool IsVideoSyncPresent(DsCaptureDevice videoDevice)
         {
-            Boolean _horizontalLocked = false;
+            Boolean horizontalLocked = false;
             var theDecoder = DsUtils.GetAMAnalogVideoDecoderFromIBaseFilter(videoDevice.BaseFilter);
             if (theDecoder != null)
             {
-                theDecoder.get_HorizontalLocked(out _horizontalLocked);
+                theDecoder.get_HorizontalLocked(out horizontalLocked);
             }
 
-            return (_horizontalLocked);
+            return (horizontalLocked);
         }
 
         /// <summary>
@@ -485,17 +485,14 @@ namespace DirectX.Capture
 		/// <returns>IBaseFilter representing the requested device</returns>
 		public static IBaseFilter GetIBaseFilter(IMoniker mon) 
 		{
-            IBaseFilter filter;
-			object bindCtx = null;
+			object source = null;
 			Guid filterId = typeof(IBaseFilter).GUID;
 
 			// Binds without a bind context. The returned object is cast with as, so a non-filter
 			// result gives null, not an exception.
-			mon.BindToObject(null, null, ref filterId, out bindCtx);
+			mon.BindToObject(null, null, ref filterId, out source);
 
-			filter = bindCtx as IBaseFilter;
-
-			return(filter);
+			return source as IBaseFilter;
 		}
 
 		/// <summary>

@@ -654,41 +654,41 @@ namespace DirectX.Capture
                             demuxFilter = (IBaseFilter)new MPEG2Demultiplexer();
                             hr = FilterGraph.AddFilter(demuxFilter, "MPEG2 Demultiplexer");
 
-                            IEnumPins InPinEnum;
-                            hr = capFilt.EnumPins(out InPinEnum);
-                            IPin[] InPins = new IPin[1];
-                            IPin[] OutPins = new IPin[1];
+                            IEnumPins PinEnum;
+                            hr = capFilt.EnumPins(out PinEnum);
+                            IPin[] OutputPins = new IPin[1];
+                            IPin[] InputPins = new IPin[1];
                             while (hr == 0)
                             {
-                                hr = InPinEnum.Next(1, InPins, out fetched);
-                                if (InPins[0] != null)
+                                hr = PinEnum.Next(1, OutputPins, out fetched);
+                                if (OutputPins[0] != null)
                                 {
                                     PinInfo Info;
-                                    InPins[0].QueryPinInfo(out Info);
+                                    OutputPins[0].QueryPinInfo(out Info);
 
                                     if (Info.dir == PinDirection.Output)
                                         break;
                                 }
                             }
 
-                            hr = demuxFilter.EnumPins(out InPinEnum);
+                            hr = demuxFilter.EnumPins(out PinEnum);
                             while (hr == 0)
                             {
-                                hr = InPinEnum.Next(1, OutPins, out fetched);
-                                if (OutPins[0] != null)
+                                hr = PinEnum.Next(1, InputPins, out fetched);
+                                if (InputPins[0] != null)
                                 {
                                     PinInfo Info;
-                                    OutPins[0].QueryPinInfo(out Info);
+                                    InputPins[0].QueryPinInfo(out Info);
 
                                     if (Info.dir == PinDirection.Input)
                                         break;
                                 }
                             }
 
-                            if (InPins[0] == null || OutPins[0] == null)
+                            if (OutputPins[0] == null || InputPins[0] == null)
                             {
-                                InPins = null;
-                                OutPins = null;
+                                OutputPins = null;
+                                InputPins = null;
                                 hr = 1;
                                 break;
                             }
@@ -696,7 +696,7 @@ namespace DirectX.Capture
                             AMMediaType mediaType = new AMMediaType();
                             mediaType.majorType = MediaType.Stream;
                             mediaType.subType = MediaSubType.Mpeg2Transport;
-                            hr = FilterGraph.ConnectDirect(InPins[0], OutPins[0], mediaType);
+                            hr = FilterGraph.ConnectDirect(OutputPins[0], InputPins[0], mediaType);
                             mediaType = null;
 
                             if (hr == 0) // DVB_ASI capture device
@@ -706,17 +706,17 @@ namespace DirectX.Capture
                                 AMMediaType demuxMediaType = new AMMediaType();
                                 demuxMediaType.majorType = MediaType.Mpeg2Sections;
                                 demuxMediaType.subType = MediaSubType.Mpeg2Data;
-                                hr = demux.CreateOutputPin(demuxMediaType, "PSI Pin", out InPins[0]);
+                                hr = demux.CreateOutputPin(demuxMediaType, "PSI Pin", out OutputPins[0]);
                                 demuxMediaType = null;
 
-                                hr = demuxFilter.EnumPins(out InPinEnum);
+                                hr = demuxFilter.EnumPins(out PinEnum);
                                 while (hr == 0)
                                 {
-                                    hr = InPinEnum.Next(1, InPins, out fetched);
-                                    if (InPins[0] != null)
+                                    hr = PinEnum.Next(1, OutputPins, out fetched);
+                                    if (OutputPins[0] != null)
                                     {
                                         PinInfo Info;
-                                        InPins[0].QueryPinInfo(out Info);
+                                        OutputPins[0].QueryPinInfo(out Info);
 
                                         if (Info.dir == PinDirection.Output)
                                             break;
@@ -727,21 +727,21 @@ namespace DirectX.Capture
                                 psiFilter = (IBaseFilter)new Mpeg2Data();
 
                                 hr = FilterGraph.AddFilter(psiFilter, "MPEG2 Tables And Sections");
-                                hr = psiFilter.EnumPins(out InPinEnum);
+                                hr = psiFilter.EnumPins(out PinEnum);
                                 while (hr == 0)
                                 {
-                                    hr = InPinEnum.Next(1, OutPins, out fetched);
-                                    if (OutPins[0] != null)
+                                    hr = PinEnum.Next(1, InputPins, out fetched);
+                                    if (InputPins[0] != null)
                                     {
                                         PinInfo Info;
-                                        OutPins[0].QueryPinInfo(out Info);
+                                        InputPins[0].QueryPinInfo(out Info);
 
                                         if (Info.dir == PinDirection.Input)
                                             break;
                                     }
                                 }
 
-                                hr = FilterGraph.Connect(InPins[0], OutPins[0]);
+                                hr = FilterGraph.Connect(OutputPins[0], InputPins[0]);
                                 pControl = (IMediaControl)FilterGraph;
 
                                 pControl.Run();
@@ -776,8 +776,8 @@ namespace DirectX.Capture
                                 }
                                 pControl.Stop();
                             }
-                            InPins = null;
-                            OutPins = null;
+                            OutputPins = null;
+                            InputPins = null;
                             if (psiFilter != null)
                                 FilterGraph.RemoveFilter(psiFilter);
                             if (demuxFilter != null)
@@ -847,8 +847,8 @@ namespace DirectX.Capture
             ArrayList list = new ArrayList();
 
             // Get the enumerator for the category
-            IEnumMoniker pEnumPin;
-            int hr = ((ICreateDevEnum)new CreateDevEnum()).CreateClassEnumerator(FilterCategory, out pEnumPin, CDef.None);
+            IEnumMoniker enumMon;
+            int hr = ((ICreateDevEnum)new CreateDevEnum()).CreateClassEnumerator(FilterCategory, out enumMon, CDef.None);
             DsError.ThrowExceptionForHR(hr, "");
 
             if (hr != 1)
@@ -858,7 +858,7 @@ namespace DirectX.Capture
                     try
                     {
                         IMoniker[] mons = new IMoniker[1];
-                        while (pEnumPin.Next(1, mons, IntPtr.Zero) == 0)
+                        while (enumMon.Next(1, mons, IntPtr.Zero) == 0)
                         {
                             try
                             {
@@ -873,7 +873,7 @@ namespace DirectX.Capture
                     }
                     finally
                     {
-                        Marshal.ReleaseComObject(pEnumPin);
+                        Marshal.ReleaseComObject(enumMon);
                     }
 
                     objs = new DsCaptureDevice[list.Count];

@@ -537,16 +537,16 @@ public class HPCapture : Page, ISampleGrabberCB
     private bool CreateCaptureDevice(UCOMIMoniker Videomon, UCOMIMoniker Audiomon)
     {
         bool result = true;
-        object tmp = null;
-        object tmp1 = null;
+        object videoSource = null;
+        object audioSource = null;
         try
         {
             Guid filterID = typeof(IBaseFilter).GUID;
-            Videomon.BindToObject(null, null, ref filterID, out tmp);
-            this.VideoDeviceFilter = (IBaseFilter)tmp;
+            Videomon.BindToObject(null, null, ref filterID, out videoSource);
+            this.VideoDeviceFilter = (IBaseFilter)videoSource;
             // Cleared right after the field takes ownership, so the finally block releases only an
             // object that failed to reach its field.
-            tmp = null;
+            videoSource = null;
 
             // Audio devices are bound only in Recording mode. In Snap mode AudioDeviceFilter stays
             // null, and the graph and ASF profile are built without audio.
@@ -555,9 +555,9 @@ public class HPCapture : Page, ISampleGrabberCB
                 //Create an capture device to use from the monikers 
                 if (Audiomon != null)
                 {
-                    Audiomon.BindToObject(null, null, ref filterID, out tmp1);
-                    this.AudioDeviceFilter = (IBaseFilter)tmp1;
-                    tmp1 = null;
+                    Audiomon.BindToObject(null, null, ref filterID, out audioSource);
+                    this.AudioDeviceFilter = (IBaseFilter)audioSource;
+                    audioSource = null;
                 }
                 else
                 {
@@ -574,9 +574,9 @@ public class HPCapture : Page, ISampleGrabberCB
                             Audiomon = (UCOMIMoniker)(object)(CaptureAudioDevices[0].Mon);
                             if (Audiomon != null)
                             {
-                                Audiomon.BindToObject(null, null, ref filterID, out tmp1);
-                                this.AudioDeviceFilter = (IBaseFilter)tmp1;
-                                tmp1 = null;
+                                Audiomon.BindToObject(null, null, ref filterID, out audioSource);
+                                this.AudioDeviceFilter = (IBaseFilter)audioSource;
+                                audioSource = null;
                             }
                         }
                     }
@@ -591,16 +591,16 @@ public class HPCapture : Page, ISampleGrabberCB
         }
         finally
         {
-            if (tmp != null)
+            if (videoSource != null)
             {
-                Marshal.ReleaseComObject(tmp);
+                Marshal.ReleaseComObject(videoSource);
             }
-            tmp = null;
-            if (tmp1 != null)
+            videoSource = null;
+            if (audioSource != null)
             {
-                Marshal.ReleaseComObject(tmp1);
+                Marshal.ReleaseComObject(audioSource);
             }
-            tmp1 = null;
+            audioSource = null;
         }
         return result;
     }

@@ -311,16 +311,9 @@ namespace DirectX.Capture
             {
                 // Ordered by name with the default string comparer; two matching devices with the
                 // same name both stay.
-                var sortedDevices = new List<DsCaptureDevice>(foundDevices);
-                sortedDevices.Sort((a, b) => Comparer<string>.Default.Compare(a.Name, b.Name));
-
-                sortedDevices.CopyTo(devs, 0);
-                sortedDevices.Clear();
+                foundDevices.Sort((a, b) => Comparer<string>.Default.Compare(a.Name, b.Name));
             }
-            else
-            {
-                foundDevices.CopyTo(devs);
-            }
+            foundDevices.CopyTo(devs);
             foundDevices.Clear();
 
             return devs;

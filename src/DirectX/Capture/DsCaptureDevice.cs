@@ -625,6 +625,7 @@ namespace DirectX.Capture
                     {
                         PinInfo pInfo;
                         pins[0].QueryPinInfo(out pInfo);
+                        Marshal.ReleaseComObject(pins[0]);
                         pins[0] = null;
                         if (pInfo.dir == PinDirection.Output)
                         {
@@ -817,6 +818,8 @@ namespace DirectX.Capture
 
             finally
             {
+                if (pEnum != null)
+                    Marshal.ReleaseComObject(pEnum);
                 pins = null;
                 pEnum = null;
             }

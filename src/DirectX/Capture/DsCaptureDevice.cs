@@ -136,7 +136,7 @@ namespace DirectX.Capture
 
                 tempVal = (ushort)(System.Net.IPAddress.NetworkToHostOrder(Marshal.ReadInt16(pSection, nStart)));
                 nStart = nStart + 2;
-                _pmtSection.m_nSectionLength = (short)(tempVal & 0xFFF);
+                _pmtSection.m_nSectionLength = (short)(tempVal & readTwelveBits);
                 _pmtSection.m_nReserved1 = (byte)((tempVal & 0x3000) >> 12);
                 _pmtSection.m_nZero = (byte)((tempVal & 0x4000) >> 14);
                 _pmtSection.m_nSectionSyntaxInd = (byte)((tempVal & 0x8000) >> 15);
@@ -174,7 +174,7 @@ namespace DirectX.Capture
                 tabBuf = Marshal.ReadByte(pSection, nStart);
                 nStart = nStart + 1;
                 tempVal = (ushort)(tempVal | tabBuf);
-                _pmtSection.m_PCRDescriptor.m_nProgramInfoLength = (short)(tempVal & 0xFFF);
+                _pmtSection.m_PCRDescriptor.m_nProgramInfoLength = (short)(tempVal & readTwelveBits);
                 _pmtSection.m_PCRDescriptor.m_nReserved4 = (short)(tempVal & 0xF000);
 
                 nStart = nStart + _pmtSection.m_PCRDescriptor.m_nProgramInfoLength;
@@ -244,7 +244,7 @@ namespace DirectX.Capture
                     tabBuf = Marshal.ReadByte(pSection, nStart);
                     nStart = nStart + 1;
                     tempVal = (ushort)(tempVal | tabBuf);
-                    _pmtSection.m_ESDescriptor[ii].m_nESInfoLength = (short)(tempVal & 0xFFF);
+                    _pmtSection.m_ESDescriptor[ii].m_nESInfoLength = (short)(tempVal & readTwelveBits);
                     _pmtSection.m_ESDescriptor[ii].m_nReserved2 = (short)(tempVal & 0xF000);
 
                     if (_pmtSection.m_ESDescriptor[ii].m_nESInfoLength > 0)

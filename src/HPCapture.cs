@@ -234,9 +234,7 @@ public class HPCapture : Page, ISampleGrabberCB
                 mux = ConfigAsf(this.capGraphbuilder, this.VideoFileName);
 
                 //Render video streaming
-                Guid cat = PinCategory.Capture;
-                Guid med = MediaType.Video;
-                int hr = capGraphbuilder.RenderStream(cat, med, this.VideoDeviceFilter, null, mux);
+                int hr = capGraphbuilder.RenderStream(PinCategory.Capture, MediaType.Video, this.VideoDeviceFilter, null, mux);
                 // This HRESULT from RenderStream is reported as the video device being in use, not
                 // as a general failure.
                 if (hr == unchecked((int)0x80040217))
@@ -247,9 +245,7 @@ public class HPCapture : Page, ISampleGrabberCB
                 //Render audio streaming
                 if (capturingMod == CapturingMod.Recording && this.AudioDeviceFilter != null)
                 {
-                    cat = PinCategory.Capture;
-                    med = MediaType.Audio;
-                    hr = capGraphbuilder.RenderStream(cat, med, this.AudioDeviceFilter, null, mux);
+                    hr = capGraphbuilder.RenderStream(PinCategory.Capture, MediaType.Audio, this.AudioDeviceFilter, null, mux);
                     if (hr < 0)
                         Marshal.ThrowExceptionForHR(hr);
                 }
@@ -841,12 +837,9 @@ public class HPCapture : Page, ISampleGrabberCB
         //Load audio device streaming settings
         o = null;
 
-        cat = PinCategory.Capture;
-        med = MediaType.Audio;
-        iid = typeof(IAMStreamConfig).GUID;
         // With no audio stream config found, audioStreamConfig stays null and the audio properties
         // throw NotSupportedException.
-        if (capGraphbuilder.FindInterface(cat, med,
+        if (capGraphbuilder.FindInterface(cat, MediaType.Audio,
             this.AudioDeviceFilter, iid, out o) != 0)
         {
             o = null;
@@ -966,11 +959,9 @@ public class HPCapture : Page, ISampleGrabberCB
                 Marshal.ThrowExceptionForHR(hr);
             }
 
-            Guid cat = PinCategory.Preview;
-            Guid med = MediaType.Video;
             // The preview pin is routed through the grabber to the default renderer. The video
             // window that SetupVideoWindow configures belongs to this renderer.
-            hr = capGraphbuilder.RenderStream(cat, med, this.VideoDeviceFilter, this.baseGrabFilter, null);
+            hr = capGraphbuilder.RenderStream(PinCategory.Preview, MediaType.Video, this.VideoDeviceFilter, this.baseGrabFilter, null);
             // This HRESULT from rendering the preview is reported as the video device being in
             // use.
             if (hr == unchecked((int)0x80070057))

@@ -398,8 +398,6 @@ namespace DirectX.Capture
 			IEnumMoniker enumMon = null;
 			// A one-element array because IEnumMoniker.Next fetches one moniker per call into it.
 			IMoniker[] mon = new IMoniker[1];
-			if (mon == null || mon.Length == 0)
-				return false;
 
 			try 
 			{
